@@ -117,20 +117,28 @@ namespace VaultApprentice
             try
             {
                 PropertySet summary = doc.PropertySets[SUMMARY];
-                PropertySet design = doc.PropertySets[DESIGN];
 
                 // Every value goes through Clean so a multi-line description cannot break the
                 // one-line-per-key format.
                 sb.Append("TITLE=").Append(Clean(Str(summary, "Title"))).Append('\n');
                 sb.Append("SUBJECT=").Append(Clean(Str(summary, "Subject"))).Append('\n');
                 sb.Append("AUTHOR=").Append(Clean(Str(summary, "Author"))).Append('\n');
+            }
+            catch
+            {
+                // A document can lack the summary set: its fields are omitted, and the design
+                // tracking set below is still read.
+            }
+            try
+            {
+                PropertySet design = doc.PropertySets[DESIGN];
                 sb.Append("PARTNUMBER=").Append(Clean(Str(design, "Part Number"))).Append('\n');
                 sb.Append("DESCRIPTION=").Append(Clean(Str(design, "Description"))).Append('\n');
                 sb.Append("MATERIAL=").Append(Clean(Str(design, "Material"))).Append('\n');
             }
             catch
             {
-                // A document can lack one of these property sets. Not a failure --
+                // A document can lack this property set too. Not a failure --
                 // just emit nothing for those fields rather than failing the
                 // whole extraction.
             }
