@@ -316,14 +316,11 @@ namespace Zalrevik.License.Ui
                     return ("Perpetual license", _ok);
 
                 if (lic.IsActive)
-                {
-                    string expPerp = ExpiryText(lic.ExpiresAt);
-                    return ("Subscription" + expPerp, _ok);
-                }
+                    return ("Subscription" + ExpiryText(lic.ExpiresAt), _ok);
 
                 // Anything in the list but not active is shown in the warning colour with its
                 // mapped status.
-                return ("License: " + StatusVi(lic.Status), _warn);
+                return ("License: " + StatusLabel(lic.Status), _warn);
             }
 
             // Not in the entitlement list — ask the client directly.
@@ -362,7 +359,7 @@ namespace Zalrevik.License.Ui
             return " - expired on " + dmy;
         }
 
-        private static string StatusVi(string status)
+        private static string StatusLabel(string status)
         {
             switch ((status ?? string.Empty).ToLowerInvariant())
             {
