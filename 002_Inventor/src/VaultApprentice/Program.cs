@@ -156,7 +156,7 @@ namespace VaultApprentice
             // stops cycles, and this only bounds very deep chains.
             if (depth > 64) return; // guard against pathological reference depth
 
-            foreach (object fd in (dynamic)doc.ReferencedFileDescriptors)
+            foreach (object fd in doc.ReferencedFileDescriptors)
             {
                 string refPath;
                 try
